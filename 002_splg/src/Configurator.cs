@@ -71,8 +71,8 @@ namespace splg
 
     /// <summary>
     /// Field order is relied on by FindSpitallisten, which splits on '_' and reads index 0 as area,
-    /// 1 as year, 2 to 4 as burnr/plz/standort, 5 as canton. Values containing '_' shift these
-    /// indices.
+    /// 1 as year, 2 to 4 as burnr/plz/standort, 5 as canton, 6 as the reference flag. Values
+    /// containing '_' shift these indices.
     /// </summary>
     private string Slkey(Bereich bereich, int year, string burnr, string plz, string standort, string kanton, bool referenz)
     {
@@ -321,8 +321,9 @@ namespace splg
         }
 
         bool bpsfound = false;
-        // Site key burnr_plz_standort_canton, e.g. "12345_8000__ZH" when standort is empty.
-        string ik = parts[2] + "_" + parts[3] + "_" + parts[4] + "_" + parts[5];
+        // Site key burnr_plz_standort_canton_referenz as in Spitalliste, e.g. "12345_8000__ZH_0"
+        // when standort is empty.
+        string ik = parts[2] + "_" + parts[3] + "_" + parts[4] + "_" + parts[5] + "_" + parts[6];
 
         List<string> las = sls[sled];
         foreach (var la in las)

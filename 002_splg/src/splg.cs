@@ -346,7 +346,7 @@ namespace splg
 
         public static String GetLicFile(String defdir) {
             foreach (String f in Directory.GetFiles(defdir)) {
-                if (f.ToLower().StartsWith("license") && f.ToLower().EndsWith(".txt")) {
+                if (Path.GetFileName(f).ToLower().StartsWith("license") && f.ToLower().EndsWith(".txt")) {
                     return f;
                 }
             }
