@@ -11,7 +11,8 @@ public class DefinitionTests
     {
         string dir = Files.TempDir();
         File.WriteAllText(Path.Combine(dir, "splg_A_2023_1.json"), Files.Definition("A_2023_v1"));
-        Files.Write(File.Create(Path.Combine(dir, "splg_A_2023_2.dat")), ".dat", Files.Definition("A_2023_v2"));
+        string dat = Path.Combine(dir, "splg_A_2023_2.dat");
+        Files.Write(File.Create(dat), dat, Files.Definition("A_2023_v2"));
         File.WriteAllText(Path.Combine(dir, "splg_A_2023_3_test.json"), Files.Definition("A_2023_v3test"));
         Configurator configurator = Configurator.Create().WithDefinitionsDir(dir);
 
