@@ -93,4 +93,19 @@ public class ServiceTests : IClassFixture<ServiceFixture>
     {
         Assert.Equal(HttpStatusCode.InternalServerError, Post("/group/A_2023", "{\"burnr\": "));
     }
+
+    [Fact]
+    public void SilentAndResetClientsLeaveTheServiceAnswering()
+    {
+        using (TcpClient silent = new TcpClient(client.BaseAddress.Host, client.BaseAddress.Port))
+        {
+            Assert.True(client.GetAsync("/version").Wait(TimeSpan.FromSeconds(30)));
+        }
+
+        TcpClient reset = new TcpClient(client.BaseAddress.Host, client.BaseAddress.Port);
+        reset.GetStream().Write(Encoding.ASCII.GetBytes("GET /ver"));
+        reset.LingerState = new LingerOption(true, 0);
+        reset.Close();
+        Assert.Equal(HttpStatusCode.OK, client.GetAsync("/version").Result.StatusCode);
+    }
 }

@@ -13,7 +13,7 @@ public class Service
     private Grouper grouper;
     private string hostname = "127.0.0.1";
     private int port = 8080;
-    private int backlog = 0;
+    private int backlog = (int) SocketOptionName.MaxConnections;
     
     public Service(string licfile, string defdir, string sldir)
     {
@@ -51,13 +51,15 @@ public class Service
         }
 
         TcpListener listener = new TcpListener (endpoint);
-        listener.Start();
+        listener.Start(backlog);
         Console.Out.WriteLine("SPLG-Grouper REST-Service running on: " + endpoint);
 
         while (true)
         {
             TcpClient client = listener.AcceptTcpClient();
             NetworkStream strm = client.GetStream();
+            // a client that sends nothing for 5 s is answered with 500, so the next one is served
+            strm.ReadTimeout = 5000;
                 
             try
             {
@@ -220,7 +222,14 @@ public class Service
             }
             catch (Exception)
             {
-                SendStatus(strm, 500);
+                try
+                {
+                    SendStatus(strm, 500);
+                }
+                catch (IOException)
+                {
+                    // the client is gone
+                }
             }
 
             strm.Close();
@@ -317,7 +326,7 @@ public class Service
 
     private string Kv(string key, string value)
     {
-        return "\"" + key + "\": \"" + value + "\"";
+        return "\"" + key + "\": \"" + Escape(value) + "\"";
     }
     
     private string Kv(string key, SortedSet<string> value)
@@ -332,7 +341,7 @@ public class Service
         {
             ret.Add("{" + Kv("gln", pts.gln) + ", " + Kv("splg", pts.lg) + ", " + Kv("points", pts.points) + "}");
         }
-        return Kv(key, ret);
+        return "\"" + key + "\": [" + string.Join(", ", ret) + "]";
     }
 
     private string Kv(string key, List<string> value)
@@ -344,11 +353,16 @@ public class Service
             for (int i = 0; i < value.Count - 1; i++)
             {
                 string e = value[i];
-                sb.Append("\"").Append(e).Append("\", ");
+                sb.Append("\"").Append(Escape(e)).Append("\", ");
             }
-            sb.Append("\"").Append(value[value.Count - 1]).Append("\"");
+            sb.Append("\"").Append(Escape(value[value.Count - 1])).Append("\"");
         }
         sb.Append("]");
         return sb.ToString();
+    }
+
+    private string Escape(string value)
+    {
+        return value?.Replace("\\", "\\\\").Replace("\"", "\\\"");
     }
 }
