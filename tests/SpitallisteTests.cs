@@ -24,13 +24,17 @@ public class SpitallisteTests
         Assert.True(sl.HasLA("12345", "8000", "", "ZH", "BPE"));
         Assert.True(sl.HasLA("12345", "8000", "", "ZH", "NLG"));
         Assert.False(sl.HasLA("12345", "8000", "", "ZH", "GEF1"));
+
+        // the same site once more keeps the burnr-only fallback
+        sl.LoadAdditional(Paths.Of("data/spitallisten/spitalliste_A_2023_12345_ZH.json"));
+        Assert.True(sl.HasLA("12345", "", "", "ZH", "HER1", August));
     }
 
     [Fact]
     public void LegacyListGivesReferenceSitesAndDatedEntries()
     {
         string file = Path.Combine(Files.TempDir(), "Spitalliste01_2023.1.dat");
-        File.WriteAllText(file, "54321;3063-3065;1;BE;BPE;X-0107-3112\n\n67890;8400;0;ZH;BP\n", Encoding.Latin1);
+        File.WriteAllText(file, "54321;3063-3065;1;BE;BPE;X-0107-3112\n\n67890;8400;0;ZH;BP\n67890;8400;0;ZH;BP\n", Encoding.Latin1);
         Spitalliste sl = Spitalliste.Load(file, Bereich.Psychiatrie, 2019);
 
         Assert.Equal(2023, sl.year);
@@ -39,6 +43,7 @@ public class SpitallisteTests
         Assert.Equal(ListState.NO_LIST_EXISTS, sl.GetStatus("67890", "8400", "BE"));
         Assert.True(sl.HasLA("54321", "3063", "3065", "ZH", "X", August));
         Assert.False(sl.HasLA("54321", "3063", "3065", "ZH", "X", Maerz));
+        Assert.True(sl.HasLA("67890", "", "", "ZH", "BP"));
         Assert.Equal(new[] { "54321_3063-3065", "67890_8400" }, sl.standorte);
     }
 

@@ -48,6 +48,9 @@ namespace splg
 
         public void AddSpitalliste(string release, string burnr, string plz, string location, bool reference, string canton, params string[] splgs)
         {
+            // the release of the list, not the grouper's own
+            Bereich bereich;
+            int year;
             string[] tokens = release.Split('_');
             if (tokens[0] == "A")
             {
@@ -173,6 +176,8 @@ namespace splg
 
         private void InitCodesMap()
         {
+            codes.Clear();
+            adcodes.Clear();
             if (def == null) return;
             foreach (SPLG splg in def.GetAllSPLGs())
             {
@@ -1759,6 +1764,7 @@ namespace splg
                 {
                     string austritt = fall.austritt;
                     if (austritt == "") austritt = def?.GetYear() + "1231";
+                    if (austritt.Length > 8) austritt = austritt.Substring(0, 8);
                     string from = (def?.GetYear() + splg?.validFrom);
                     string to = (def?.GetYear() + splg?.validTo);
                     if (austritt.CompareTo(from) < 0) continue;

@@ -62,7 +62,7 @@ public class SplgDefinition
         if (file.ToLower().EndsWith(".json"))
         {
             // plain text format
-            using (var reader = new StreamReader(new FileStream(file, FileMode.Open), Encoding.UTF8))
+            using (var reader = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read), Encoding.UTF8))
             {
                 return FromJSON(new JsonParser(reader).ParseObject());
             }
@@ -70,7 +70,7 @@ public class SplgDefinition
         else
         {
             // backwards compatibility for .gz
-            using (var reader = new StreamReader(new GZipStream(new FileStream(file, FileMode.Open), CompressionMode.Decompress), Encoding.UTF8))
+            using (var reader = new StreamReader(new GZipStream(new FileStream(file, FileMode.Open, FileAccess.Read), CompressionMode.Decompress), Encoding.UTF8))
             {
                 return FromJSON(new JsonParser(reader).ParseObject());
             }
@@ -134,8 +134,7 @@ public class SplgDefinition
 
     public SPLG? GetSPLG (string splg) {
         if (splg == null) return null;
-        // An unknown name throws KeyNotFoundException; only null returns null.
-        return splgs[splg];
+        return splgs.GetValueOrDefault(splg);
     }
 
     public List<SPLG> GetAllSPLGs()
@@ -266,11 +265,10 @@ public class SPLG
     public string notesFR = "";
 
     /// <summary>
-    /// Day and month as ddMM, "0101" to "3112"; FromJSON's fallback "1231" is MMdd, so a missing
-    /// valid_to gives a value in a different order.
+    /// Month and day as MMdd, "0101" to "1231", as the grouper appends them to the year.
     /// </summary>
     public string validFrom = "0101";
-    public string validTo = "3112";
+    public string validTo = "1231";
 
     public HashSet<string> excludes = new HashSet<string>();
 

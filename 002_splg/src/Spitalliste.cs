@@ -117,7 +117,7 @@ public class Spitalliste : IEnumerable<string>
     /// <param name="file">Path to the file</param>
     private void FromJSON(string file)
     {
-        using (StreamReader reader = new StreamReader(new FileStream(file, FileMode.Open), Encoding.UTF8))
+        using (StreamReader reader = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read), Encoding.UTF8))
         {
             FromJSON(new JsonParser(reader).ParseObject());
         }
@@ -175,7 +175,7 @@ public class Spitalliste : IEnumerable<string>
                 if (!las.ContainsKey(key2)) {
                     las[key2] = entries;
                 }
-                else {
+                else if (!las.ContainsKey(key)) {
                     las[key2] = new List<LA>();
                 }
             }
@@ -209,7 +209,7 @@ public class Spitalliste : IEnumerable<string>
             year = int.Parse(v.Substring(0,4));
         }
 
-        using (var reader = new StreamReader(new FileStream(file, FileMode.Open), Encoding.Latin1)) {
+        using (var reader = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read), Encoding.Latin1)) {
             string line = reader.ReadLine();
             while (line != null) {
                 line = line?.Trim();
@@ -278,6 +278,7 @@ public class Spitalliste : IEnumerable<string>
                     // Unlike the JSON path, the site key is stored before the burnr-only key,
                     // which does not change the result since each key is tested on its own.
                     string key = Key(burnr, plz, ort, canton, reference);
+                    bool newSite = !las.ContainsKey(key);
                     if (!las.ContainsKey(key))
                     {
                         if (!hasBPE && bereich == Bereich.Akutsomatik) entries.Add(new LA(this, "BPN"));
@@ -290,7 +291,7 @@ public class Spitalliste : IEnumerable<string>
                         {
                             las[key2] = entries;
                         }
-                        else
+                        else if (newSite)
                         {
                             las[key2] = new List<LA>();
                         }
