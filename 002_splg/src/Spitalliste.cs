@@ -279,7 +279,7 @@ public class Spitalliste : IEnumerable<string>
                     // which does not change the result since each key is tested on its own.
                     string key = Key(burnr, plz, ort, canton, reference);
                     bool newSite = !las.ContainsKey(key);
-                    if (!las.ContainsKey(key))
+                    if (newSite)
                     {
                         if (!hasBPE && bereich == Bereich.Akutsomatik) entries.Add(new LA(this, "BPN"));
                         las[key] = entries;
