@@ -367,14 +367,14 @@ namespace splg
     /// <exception cref="Exception">If the release could not be parsed</exception>
     public SplgDefinition FindDefinition(string release)
     {
-      string[] splg = release.Split('_');
+      string[] tokens = release.Split('_');
       // Same grammar as FindSpitallisten, but the third part is a definition suffix such as "v1"
       // or "v4test".
-      if (splg.Length < 2) throw new Exception("Invalid release " + release);
+      if (tokens.Length < 2) throw new Exception("Invalid release " + release);
 
       // Bereich
       Bereich bereich;
-      switch (splg[0])
+      switch (tokens[0])
       {
         case "A":
           bereich = Bereich.Akutsomatik;
@@ -393,7 +393,7 @@ namespace splg
       int year;
       try
       {
-        year = int.Parse(splg[1]);
+        year = int.Parse(tokens[1]);
       }
       catch (Exception)
       {
@@ -403,13 +403,13 @@ namespace splg
       {
         throw new Exception("Invalid release " + release);
       }
-      if (splg.Length == 2)
+      if (tokens.Length == 2)
       {
         return FindDefinition(bereich, year);
       }
-      else if (splg.Length == 3)
+      else if (tokens.Length == 3)
       {
-        return FindDefinition(bereich, year, splg[2]);
+        return FindDefinition(bereich, year, tokens[2]);
       }
       else
       {

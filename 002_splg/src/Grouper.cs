@@ -258,7 +258,7 @@ namespace splg
 
             SortedDictionary<string, GRule> triggeredRules = GetTriggeredRules(rules, agey, aged);
 
-            List<string> lgs = new List<string>(GetLGs(triggeredRules));
+            List<string> lgs = GetLGs(triggeredRules);
 
             if (lgs.Count == 0) {
                 result.splg = "BP";
@@ -1425,10 +1425,9 @@ namespace splg
         }
 
         /// <summary>
-        /// Despite its name, triggered marks a rule as rejected. A rule is kept only when it
-        /// survives every check: the ICD-only and CHOP requirements, the group count, the age
-        /// range, the main diagnosis, must-groups, stop groups and laterality. The result is keyed
-        /// by group_rule.
+        /// A rule is kept only when it survives every check: the ICD-only and CHOP requirements,
+        /// the group count, the age range, the main diagnosis, must-groups, stop groups and
+        /// laterality. The result is keyed by group_rule.
         /// </summary>
         private SortedDictionary<string, GRule> GetTriggeredRules(Dictionary<string, GRule> rules, int agey, int aged)
         {
@@ -1436,7 +1435,7 @@ namespace splg
 
             foreach (GRule rule in rules.Values)
             {
-                bool triggered = false;
+                bool rejected = false;
 
                 // rule: only icd codes
                 SPLG splg = rule.rule.splg;
@@ -1444,7 +1443,7 @@ namespace splg
                 // ICD, not AD and not an NLG procedure.
                 if (splg.icd_only || rule.rule.icd_only)
                 {
-                    bool hasNonICD = true;
+                    bool onlyICD = true;
                     foreach (GRule r in rules.Values)
                     {
                         foreach (GGroup g in r.groups.Values)
@@ -1455,14 +1454,14 @@ namespace splg
                                     cod.code.catalogType != CatalogType.AD &&
                                     !(cod.code.catalogType == CatalogType.CHOP && cod.code.group.rule.splg.name == "NLG"))
                                 {
-                                    hasNonICD = false;
+                                    onlyICD = false;
                                 }
                             }
                         }
                     }
-                    if (!hasNonICD)
+                    if (!onlyICD)
                     {
-                        triggered = true;
+                        rejected = true;
                     }
                 }
 
@@ -1487,11 +1486,11 @@ namespace splg
 
                     if (!hasChop)
                     {
-                        triggered = true;
+                        rejected = true;
                     }
                 }
 
-                if (triggered)
+                if (rejected)
                 {
                     continue;
                 }
@@ -1499,9 +1498,9 @@ namespace splg
                 // rule: min. number of groups
                 if (GetGroupCount(rule) < rule.rule.minGroupsRequired)
                 {
-                    triggered = true;
+                    rejected = true;
                 }
-                if (triggered)
+                if (rejected)
                 {
                     continue;
                 }
@@ -1520,18 +1519,18 @@ namespace splg
                     { // special case for age 0 - 28 days
                         if (!(agey == 0 && (0 <= aged && aged <= 28)))
                         {
-                            triggered = true;
+                            rejected = true;
                         }
                     }
                     else
                     {
                         if (!(minAge <= agey && agey <= maxAge))
                         {
-                            triggered = true;
+                            rejected = true;
                         }
                     }
                 }
-                if (triggered)
+                if (rejected)
                 {
                     continue;
                 }
@@ -1559,10 +1558,10 @@ namespace splg
                     }
                     if (!hd)
                     {
-                        triggered = true;
+                        rejected = true;
                     }
                 }
-                if (triggered)
+                if (rejected)
                 {
                     continue;
                 }
@@ -1584,11 +1583,11 @@ namespace splg
 
                     if (!found)
                     {
-                        triggered = true;
+                        rejected = true;
                         break;
                     }
                 }
-                if (triggered)
+                if (rejected)
                 {
                     continue;
                 }
@@ -1608,14 +1607,14 @@ namespace splg
 
                     if (group.group.mustGroup && group.codes.Count == 0)
                     {
-                        triggered = true;
+                        rejected = true;
                         break;
                     }
 
                     // A stop group with enough codes rejects the whole rule.
                     if (group.group.stop && group.codes.Count >= group.group.minCodesRequired)
                     {
-                        triggered = true;
+                        rejected = true;
                         break;
                     }
 
@@ -1632,7 +1631,7 @@ namespace splg
                         }
                         if (hd)
                         {
-                            triggered = true;
+                            rejected = true;
                             break;
                         }
                     }
@@ -1659,9 +1658,9 @@ namespace splg
 
                 if (foundgroups < rule.rule.minGroupsRequired)
                 {
-                    triggered = true;
+                    rejected = true;
                 }
-                if (triggered)
+                if (rejected)
                 {
                     continue;
                 }
@@ -1791,18 +1790,18 @@ namespace splg
 
                 if (!group.codes.ContainsKey(catalogcode))
                 {
-                    GCode codes = new GCode();
-                    codes.code = code;
-                    codes.first = data.first;
-                    codes.laterality = data.laterality;
-                    codes.ambExt = data.ambExt;
-                    group.codes[catalogcode] = codes;
+                    GCode gcode = new GCode();
+                    gcode.code = code;
+                    gcode.first = data.first;
+                    gcode.laterality = data.laterality;
+                    gcode.ambExt = data.ambExt;
+                    group.codes[catalogcode] = gcode;
                 }
                 else
                 {
-                    GCode codes = group.codes[catalogcode];
-                    codes.laterality = ConsolidateLaterality(codes.laterality, data.laterality);
-                    codes.ambExt = codes.ambExt && data.ambExt;
+                    GCode gcode = group.codes[catalogcode];
+                    gcode.laterality = ConsolidateLaterality(gcode.laterality, data.laterality);
+                    gcode.ambExt = gcode.ambExt && data.ambExt;
                 }
 
                 GCode tmpCode = group.codes[catalogcode];
