@@ -12,8 +12,8 @@ public class Version
     /// <returns></returns>
     public static string Get()
     {
-        Assembly? version = Assembly.GetExecutingAssembly();
-        FileVersionInfo? info = FileVersionInfo.GetVersionInfo(version.Location);
+        Assembly? assembly = Assembly.GetExecutingAssembly();
+        FileVersionInfo? info = FileVersionInfo.GetVersionInfo(assembly.Location);
         return info?.FileVersion ?? "---";
     }
 

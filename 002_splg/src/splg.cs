@@ -411,7 +411,7 @@ namespace splg
         public List<JsonValue> elements = new List<JsonValue>();
 
         public IEnumerator<JsonValue> GetEnumerator() {
-            return elements.GetEnumerator(); ;
+            return elements.GetEnumerator();
         }
 
         public override bool IsList() {
@@ -433,7 +433,7 @@ namespace splg
 
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
         {
-            return (System.Collections.IEnumerator)GetEnumerator();
+            return GetEnumerator();
         }
     }
 
